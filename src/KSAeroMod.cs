@@ -1,0 +1,6 @@
+namespace KSAero;
+
+internal static class Info
+{
+    public const string Id = "KSAero";
+}
