@@ -112,27 +112,31 @@ namespace KSA.Aero
             int thin = half[0] <= half[1] && half[0] <= half[2] ? 0 : half[1] <= half[2] ? 1 : 2;
             if (half[thin] < 0.1f * MathF.Max(half[0], MathF.Max(half[1], half[2])))
             {
-                Face(shape, box.Center, axes[(thin + 1) % 3] * half[(thin + 1) % 3], axes[(thin + 2) % 3] * half[(thin + 2) % 3], width, sheets);
+                int u = (thin + 1) % 3, v = (thin + 2) % 3;
+                Face(shape, box.Center, axes[u], half[u], axes[v], half[v], width, sheets);
                 return;
             }
 
             for (int k = 0; k < 3; k++)
             {
-                Vector3 u = axes[(k + 1) % 3] * half[(k + 1) % 3], v = axes[(k + 2) % 3] * half[(k + 2) % 3];
-                Face(shape, box.Center + axes[k] * half[k], u, v, width, solids);
-                Face(shape, box.Center - axes[k] * half[k], v, u, width, solids);
+                int u = (k + 1) % 3, v = (k + 2) % 3;
+                Face(shape, box.Center + axes[k] * half[k], axes[u], half[u], axes[v], half[v], width, solids);
+                Face(shape, box.Center - axes[k] * half[k], axes[v], half[v], axes[u], half[u], width, solids);
             }
         }
 
-        /// <summary>A grid over the face center ± u ± v, facing u × v, with corners counter-clockwise about it.</summary>
-        private static void Face(int shape, Vector3 center, Vector3 u, Vector3 v, float width, List<Panel> into)
+        /// <summary>
+        /// A grid over the face center ± a u ± b v (u, v unit axes), facing u × v, with corners
+        /// counter-clockwise about it.
+        /// </summary>
+        private static void Face(int shape, Vector3 center, Vector3 u, float a, Vector3 v, float b, float width, List<Panel> into)
         {
-            int nu = Math.Max(1, (int)MathF.Ceiling(2 * u.Length() / width)), nv = Math.Max(1, (int)MathF.Ceiling(2 * v.Length() / width));
+            int nu = Math.Max(1, (int)MathF.Ceiling(2 * a / width)), nv = Math.Max(1, (int)MathF.Ceiling(2 * b / width));
             Vector3 normal = Vector3.Normalize(Vector3.Cross(u, v));
             for (int i = 0; i < nu; i++)
                 for (int j = 0; j < nv; j++)
                 {
-                    Vector3 Corner(int a, int b) => center + u * (2f * (i + a) / nu - 1) + v * (2f * (j + b) / nv - 1);
+                    Vector3 Corner(int di, int dj) => center + u * (a * (2f * (i + di) / nu - 1)) + v * (b * (2f * (j + dj) / nv - 1));
                     into.Add(new(shape, Corner(0, 0), Corner(1, 0), Corner(1, 1), Corner(0, 1), normal));
                 }
         }
