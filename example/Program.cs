@@ -1,6 +1,9 @@
 // The host's part of a run: registers KSAero's mod folder and another mod's, builds a vehicle, has
 // the loader start the mods, then runs frames in real time while a scripted user works the window.
+// With --afc the flight computer is loaded too, and first drives a surface through what KSAero gave it.
 using System.Numerics;
+using System.Reflection;
+using AdvancedFlightComputer.Features.AeroControl;
 using BepuUtilities;
 using Brutal.ImGuiApi;
 using Brutal.Numerics;
@@ -30,28 +33,62 @@ vehicle.Parts.Add(flap);
 Universe.CurrentSystem = new CelestialSystem();
 Universe.CurrentSystem.All.Add(vehicle);
 KSA.Program.ControlledVehicle = vehicle;
+bool afc = args.Contains("--afc");
+if (afc) Assembly.Load("AdvancedFlightComputer");
 ModLoader.LoadAll();
 ModLoader.FullyLoaded();
-
-// 50 frames a second: the tick, the aerodynamics the physics asks for, the GUI pass.
 const double dt = 0.02;
+if (afc) FlightComputer();
+
 for (int frame = 1; frame <= 350; frame++)
 {
     if (frame == 25) Input("drags \"All surfaces\" to 40", () => ImGui.Drag("All surfaces", 40));
     if (frame == 150) Input("drags \"Fin max deflection\" to 20", () => ImGui.Drag("Fin max deflection", 20));
     if (frame == 225) Input("clicks \"Zero all\"", () => ImGui.Click("Zero all"));
-    Universe.Update(dt);
-    _ = vehicle.Parts.Aerodynamics;
-    KSA.Program.DrawUi(dt);
+    Frame();
     if (frame % 50 == 0)
     {
         Console.WriteLine($"--- {frame * dt:F0} s ---");
         Console.WriteLine(ImGui.FrameText);
         Console.WriteLine(HostLine(blades[0]));
     }
-    Thread.Sleep(TimeSpan.FromSeconds(dt));
 }
 ModLoader.UnloadAll();
+
+// One frame, 50 a second: the tick, the aerodynamics the physics asks for, the GUI pass.
+void Frame()
+{
+    Universe.Update(dt);
+    _ = vehicle.Parts.Aerodynamics;
+    KSA.Program.DrawUi(dt);
+    Thread.Sleep(TimeSpan.FromSeconds(dt));
+}
+
+// The flight computer collects the surfaces KSAero offers, turns the first one's panels through the
+// poser for the vehicle's aerodynamics (at home pose) and back, then commands that surface and reads it
+// back as frames run.
+void FlightComputer()
+{
+    ControlSurfaces.Provider ksaero = ControlSurfaces.Providers["KSAero"];
+    var surfaces = ksaero.Collect(vehicle);
+    foreach (var s in surfaces)
+        Console.WriteLine($"afc: collected {s.Label}: {s.MinDeg}..{s.MaxDeg} deg at {s.RateDeg} deg/s");
+    (Part first, string label, _, _, _) = surfaces[0];
+    Action<double> pose = ksaero.Poser(vehicle, first)(vehicle.Parts.Aerodynamics);
+    pose(5);
+    Console.WriteLine($"afc: poses {label}'s panels at 5 deg");
+    Console.WriteLine(HostLine(blades[0]));
+    pose(0);
+    Console.WriteLine($"afc: commands {label} to 12 deg");
+    ksaero.Command(first, 12);
+    for (int frame = 1; frame <= 30; frame++)
+    {
+        Frame();
+        if (frame % 10 == 0) Console.WriteLine($"afc: reads {label} at {ksaero.Current(first):F1} deg");
+    }
+    Console.WriteLine(HostLine(blades[0]));
+    ksaero.Command(first, 0);
+}
 
 static void Input(string what, Action input)
 {

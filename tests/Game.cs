@@ -37,16 +37,18 @@ internal sealed class Game : IDisposable
         Universe.CurrentSystem = new CelestialSystem();
         Universe.CurrentSystem.All.Add(Vehicle);
         KSA.Program.ControlledVehicle = Vehicle;
+        // The temporary folder holds no KSAero.dll: the loader finds this test's own reference, loaded here.
+        _ = typeof(KSAeroMod).Assembly;
         ModLoader.LoadAll();
         ModLoader.FullyLoaded();
         Universe.Update(0); // the actuators' clock starts here
     }
 
-    /// <summary>A surface whose blade, 1 x 0.8 x 0.04, hangs off the hinge at <paramref name="bladeAt"/>.</summary>
-    public static (Part Surface, Part Blade) Surface(string bladeId, double3 bladeAt)
+    /// <summary>A surface at <paramref name="height"/> whose blade, 1 x 0.8 x 0.04, sits <paramref name="lift"/> off its hinge.</summary>
+    public static (Part Surface, Part Blade) Surface(string bladeId, double height = -1.5, double lift = 0)
     {
-        Part surface = new(new PartTemplate { Id = "Surface", DisplayName = "Surface" }, new double3(0.5, -1.5, 0), doubleQuat.Identity);
-        Part blade = Box(bladeId, bladeAt, 1, 0.8f, 0.04f);
+        Part surface = new(new PartTemplate { Id = "Surface", DisplayName = "Surface" }, new double3(0.5, height, 0), doubleQuat.Identity);
+        Part blade = Box(bladeId, new double3(0.5, lift, 0), 1, 0.8f, 0.04f);
         surface.AddSubPart(blade);
         return (surface, blade);
     }

@@ -23,7 +23,7 @@ public class JobTests
             Assert.Contains("[Info] [KSAero] 5 surface subparts declared (KSAero 4, FlapWorks 1).", game.Log.ToString());
             Assert.Equal(SurfaceKind.Fin, SurfaceSpecs.Of("KSAero_Subpart_FinBladeLook3m").Kind);
             Assert.Equal(SurfaceKind.Flap, SurfaceSpecs.Of("FlapWorks_Flap").Kind);
-            fin = Game.Surface(Blade, new double3(0.5, 0, 0)).Surface;
+            fin = Game.Surface(Blade).Surface;
             game.Vehicle.Parts.Add(fin);
         }
 
@@ -37,7 +37,7 @@ public class JobTests
     public void ACommandedSurfaceSlewsAtItsRateToItsLimitTurningItsBladeAboutTheHinge()
     {
         using Game game = new();
-        (Part fin, Part blade) = Game.Surface(Blade, new double3(0.5, 0.2, 0));
+        (Part fin, Part blade) = Game.Surface(Blade, lift: 0.2);
         game.Vehicle.Parts.Add(fin);
         ColliderModule collider = blade.Modules.Get<ColliderModule>()[0];
 
@@ -63,15 +63,16 @@ public class JobTests
     public void TheBladesPanelsTurnWithItAlsoWhenTheMeshIsBuiltWhileItIsDeflected()
     {
         using Game game = new();
-        (Part fin, _) = Game.Surface(Blade, new double3(0.5, 0, 0));
+        (Part fin, _) = Game.Surface(Blade);
         game.Vehicle.Parts.Add(Game.Box("Body", new double3(0, 0, 0), 1, 4, 1));
         game.Vehicle.Parts.Add(fin);
         AeroSurfaceFlow flow = game.Vehicle.Parts.Aerodynamics.GetSurfaceFlow();
 
         SurfaceActuators.StateOf(fin).CommandDeg = 10;
         Universe.Update(1);
-        AeroSurface surface = game.Vehicle.Parts.Aerodynamics.Mesh.Surface;
-        AssertSheetsTurned(surface, 10);
+        AeroMesh mesh = game.Vehicle.Parts.Aerodynamics.Mesh;
+        AssertPanelsTurned(mesh, 1, 10);
+        AeroSurface surface = mesh.Surface;
         int lane = Vector<float>.Count, solids = surface.Solids.Count, sheets = surface.Sheets.Count;
         for (int i = 0; i < sheets; i++)
         {
@@ -80,15 +81,17 @@ public class JobTests
         }
 
         game.Vehicle.Parts.Add(Game.Box("Nose", new double3(0, 2.5, 0), 1, 1, 1));
-        AssertSheetsTurned(game.Vehicle.Parts.Aerodynamics.Mesh.Surface, 10);
+        AssertPanelsTurned(game.Vehicle.Parts.Aerodynamics.Mesh, 1, 10);
     }
 
-    private static void AssertSheetsTurned(AeroSurface surface, double deg)
+    /// <summary>The sheet panels cut from the <paramref name="shape"/>th box gathered, facing along Z at home, are turned by <paramref name="deg"/>.</summary>
+    internal static void AssertPanelsTurned(AeroMesh mesh, int shape, double deg)
     {
-        Assert.NotEqual(0, surface.Sheets.Count);
-        for (int i = 0; i < surface.Sheets.Count; i++)
+        Assert.Contains(shape, mesh.SheetPanels);
+        for (int i = 0; i < mesh.SheetPanels.Length; i++)
         {
-            Vector3Wide.ReadSlot(ref surface.Sheets.Normals[i / Vector<float>.Count], i % Vector<float>.Count, out Vector3 normal);
+            if (mesh.SheetPanels[i] != shape) continue;
+            Vector3Wide.ReadSlot(ref mesh.Surface.Sheets.Normals[i / Vector<float>.Count], i % Vector<float>.Count, out Vector3 normal);
             Assert.Equal(Math.Cos(deg * Math.PI / 180), Vector3.Dot(normal, Vector3.UnitZ), 5);
         }
     }
@@ -97,9 +100,9 @@ public class JobTests
     public void AVehicleCarryingASurfaceGetsTheFinerMesh()
     {
         using Game game = new();
-        game.Vehicle.Parts.Add(Game.Surface(Blade, new double3(0.5, 0, 0)).Surface);
+        game.Vehicle.Parts.Add(Game.Surface(Blade).Surface);
         Vehicle plain = new();
-        plain.Parts.Add(Game.Surface("Plain_Blade", new double3(0.5, 0, 0)).Surface);
+        plain.Parts.Add(Game.Surface("Plain_Blade").Surface);
 
         AeroMesh finer = game.Vehicle.Parts.Aerodynamics.Mesh, stock = plain.Parts.Aerodynamics.Mesh;
 
@@ -111,7 +114,7 @@ public class JobTests
     public void TheWindowSetsCommandsAndLimitsAndLogsAFailingFrameOnce()
     {
         using Game game = new();
-        Part fin = Game.Surface(Blade, new double3(0.5, 0, 0)).Surface, flap = Game.Surface("FlapWorks_Flap", new double3(0.5, 0, 0)).Surface;
+        Part fin = Game.Surface(Blade).Surface, flap = Game.Surface("FlapWorks_Flap").Surface;
         game.Vehicle.Parts.Add(fin);
         game.Vehicle.Parts.Add(flap);
         SurfaceSpec finSpec = SurfaceSpecs.Of(Blade), flapSpec = SurfaceSpecs.Of("FlapWorks_Flap");
@@ -146,7 +149,7 @@ public class JobTests
     public void TheWaitMeterHandsOverWhatItRecordedOnce()
     {
         using Game game = new();
-        game.Vehicle.Parts.Add(Game.Surface(Blade, new double3(0.5, 0, 0)).Surface);
+        game.Vehicle.Parts.Add(Game.Surface(Blade).Surface);
         _ = game.Vehicle.Parts.Aerodynamics;
 
         AeroWaitMeter.Window taken = AeroWaitMeter.Take(game.Vehicle.Parts);
