@@ -15,7 +15,7 @@ ModLibrary.Add(Path.Combine(AppContext.BaseDirectory, "FlapWorks"));
 
 // A body 4 m long, four fins round its foot turning about their span, and a flap at its head.
 Vehicle vehicle = new();
-vehicle.Parts.Add(PartWithBox("Body", "Body", new double3(0, 0, 0), doubleQuat.Identity, 1, 4, 1));
+vehicle.Parts.Add(PartWithBox("Body", "Body", new double3(0, 0, 0), 1, 4, 1));
 string[] sizes = ["1m", "2m", "3m", "Look3m"];
 Part[] blades = new Part[4];
 for (int i = 0; i < 4; i++)
@@ -23,11 +23,11 @@ for (int i = 0; i < 4; i++)
     doubleQuat yaw = doubleQuat.CreateFromAxisAngle(new double3(0, 1, 0), i * Math.PI / 2);
     Part fin = new(new PartTemplate { Id = "KSAero_Fin" + sizes[i], DisplayName = "Fin " + sizes[i] },
         new double3(0.5, 0, 0).Transform(yaw) + new double3(0, -1.5, 0), yaw);
-    fin.AddSubPart(blades[i] = PartWithBox("KSAero_Subpart_FinBlade" + sizes[i], "Fin blade", new double3(0.5, 0, 0), doubleQuat.Identity, 1, 0.8f, 0.04f));
+    fin.AddSubPart(blades[i] = PartWithBox("KSAero_Subpart_FinBlade" + sizes[i], "Fin blade", new double3(0.5, 0, 0), 1, 0.8f, 0.04f));
     vehicle.Parts.Add(fin);
 }
 Part flap = new(new PartTemplate { Id = "FlapWorks_Flap", DisplayName = "Flap" }, new double3(0.5, 1.2, 0), doubleQuat.Identity);
-flap.AddSubPart(PartWithBox("FlapWorks_Subpart_Flap", "Flap leaf", new double3(0.3, 0, 0), doubleQuat.Identity, 0.6f, 0.03f, 0.8f));
+flap.AddSubPart(PartWithBox("FlapWorks_Subpart_Flap", "Flap leaf", new double3(0.3, 0, 0), 0.6f, 0.03f, 0.8f));
 vehicle.Parts.Add(flap);
 
 Universe.CurrentSystem = new CelestialSystem();
@@ -109,9 +109,9 @@ string HostLine(Part blade)
 
 static double Degrees(Vector3 a, Vector3 b) => Math.Acos(Math.Clamp(Vector3.Dot(a, b), -1, 1)) * 180 / Math.PI;
 
-static Part PartWithBox(string id, string name, double3 position, doubleQuat rotation, float x, float y, float z)
+static Part PartWithBox(string id, string name, double3 position, float x, float y, float z)
 {
-    Part part = new(new PartTemplate { Id = id, DisplayName = name }, position, rotation);
+    Part part = new(new PartTemplate { Id = id, DisplayName = name }, position, doubleQuat.Identity);
     part.Modules.Add(new ColliderModule { ShapeTemplate = new BoxColliderTemplate { LengthX = x, LengthY = y, LengthZ = z } });
     return part;
 }
