@@ -56,13 +56,11 @@ namespace KSA
         public static ModEntry Find(string id) => Manifest.Mods.FirstOrDefault(m => m.Id == id);
 
         /// <summary>Adds the mod kept in <paramref name="directoryPath"/>, named by its mod.toml.</summary>
-        public static ModEntry Add(string directoryPath)
+        public static void Add(string directoryPath)
         {
             string toml = File.ReadAllText(Path.Combine(directoryPath, "mod.toml"));
             string name = Regex.Match(toml, "^name\\s*=\\s*\"([^\"]+)\"", RegexOptions.Multiline).Groups[1].Value;
-            ModEntry mod = new() { Id = name, DirectoryPath = directoryPath };
-            Manifest.Mods.Add(mod);
-            return mod;
+            Manifest.Mods.Add(new ModEntry { Id = name, DirectoryPath = directoryPath });
         }
     }
 
