@@ -6,7 +6,7 @@ using Brutal.Logging;
 using KSA;
 using KSA.Aero;
 
-namespace KSAero
+namespace KSAero.Fins
 {
     /// <summary>
     /// Watches the wait for the simulation's own aerodynamics.

@@ -5,7 +5,7 @@ using Brutal.Logging;
 using KSA;
 using KSA.Aero;
 
-namespace KSAero
+namespace KSAero.Fins
 {
     /// <summary>
     /// Surfaces offered to AdvancedFlightComputer's aero controller, so it can read and command the fins.

@@ -10,7 +10,7 @@ using HarmonyLib;
 using KSA;
 using KSA.Aero;
 
-namespace KSAero;
+namespace KSAero.Fins;
 
 /// <summary>The fin deflection window.</summary>
 internal static class FinDebugWindow
