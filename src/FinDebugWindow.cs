@@ -20,7 +20,7 @@ internal static class FinDebugWindow
 	/// <summary>
 	/// A shared list that CollectSurfaces fills for each frame.
 	/// </summary>
-	private static readonly List<Part> Fins = [];
+	private static readonly List<Part> Surfaces = [];
 	private static bool _failureLogged;
 	/// <summary>
 	/// The last value of the "All surfaces" slider. It is never read back from the surfaces, and
@@ -48,8 +48,8 @@ internal static class FinDebugWindow
 		Vehicle vehicle = Program.ControlledVehicle;
 		if (vehicle is null || vehicle.IsDisposed) return;
 
-		SurfaceActuators.CollectSurfaces(vehicle, Fins);
-		if (Fins.Count == 0) return;
+		SurfaceActuators.CollectSurfaces(vehicle, Surfaces);
+		if (Surfaces.Count == 0) return;
 
 		UpdateStatistics(vehicle);
 
@@ -63,28 +63,28 @@ internal static class FinDebugWindow
 			// The range starts at zero, so it always includes zero. Fins at -20..20 and flaps at
 			// 0..40 give a range of -20..40.
 			float hardMin = 0f, hardMax = 0f;
-			foreach (Part fin in Fins)
+			foreach (Part surface in Surfaces)
 			{
-				SurfaceSpec spec = SurfaceActuators.SpecOf(fin);
+				SurfaceSpec spec = SurfaceActuators.SpecOf(surface);
 				hardMin = Math.Min(hardMin, (float)spec.MinDeg);
 				hardMax = Math.Max(hardMax, (float)spec.MaxDeg);
 			}
 
 			if (ImGui.SliderFloat("All surfaces", ref _all, hardMin, hardMax, "%.1f deg"))
 			{
-				foreach (Part fin in Fins) SurfaceActuators.StateOf(fin).CommandDeg = _all;
+				foreach (Part surface in Surfaces) SurfaceActuators.StateOf(surface).CommandDeg = _all;
 			}
 
 			if (ImGui.Button("Zero all"))
 			{
 				_all = 0f;
-				foreach (Part fin in Fins) SurfaceActuators.StateOf(fin).CommandDeg = 0f;
+				foreach (Part surface in Surfaces) SurfaceActuators.StateOf(surface).CommandDeg = 0f;
 			}
 
 			ImGui.Separator();
-			for (int i = 0; i < Fins.Count; i++)
+			for (int i = 0; i < Surfaces.Count; i++)
 			{
-				Part part = Fins[i];
+				Part part = Surfaces[i];
 				SurfaceActuators.SurfaceState state = SurfaceActuators.StateOf(part);
 				SurfaceSpec spec = SurfaceActuators.SpecOf(part);
 				// PushID gives each row its own ImGui ID, so surfaces with the same label don't
@@ -130,11 +130,11 @@ internal static class FinDebugWindow
 			AeroMesh mesh = vehicle.Parts?.Aerodynamics?.Mesh;
 			if (mesh is not null)
 			{
-				(int controlPanels, int surfaces) = SurfaceAeroPanels.Describe(mesh);
+				(int surfaces, int controlPanels) = SurfaceAeroPanels.Describe(mesh);
 
 				ImGui.Text(Format("Aero mesh: {0} surface panels on {1} surfaces, {2} panels in all",
-					surfaces, controlPanels, mesh.SolidPanels.Length + mesh.SheetPanels.Length));
-				if (controlPanels > 0 && surfaces == 0)
+					controlPanels, surfaces, mesh.SolidPanels.Length + mesh.SheetPanels.Length));
+				if (surfaces > 0 && controlPanels == 0)
 					ImGui.TextDisabled("No surface panels found: the surfaces will not change the aero.");
 			}
 

@@ -98,9 +98,9 @@ public sealed class FinPanelSet
 
 		int count = chosen.Count;
 		Vector3[] corners = new Vector3[4 * count];
-		Vector3[] edges = new Vector3[4 * count];
-		Vector3[] facets = new Vector3[count];
-		Vector3[] midpoints = new Vector3[count];
+		Vector3[] edgeNormals = new Vector3[4 * count];
+		Vector3[] normals = new Vector3[count];
+		Vector3[] centroids = new Vector3[count];
 		for (int j = 0; j < count; j++)
 		{
 			int i = chosen[j];
@@ -111,14 +111,14 @@ public sealed class FinPanelSet
 				// Corners and edge normals take four wide entries per block, one per corner, at 4
 				// * block + c.
 				Vector3Wide.ReadSlot(ref panels.Corners[4 * block + c], slot, out corners[4 * j + c]);
-				Vector3Wide.ReadSlot(ref panels.EdgeNormals[4 * block + c], slot, out edges[4 * j + c]);
+				Vector3Wide.ReadSlot(ref panels.EdgeNormals[4 * block + c], slot, out edgeNormals[4 * j + c]);
 			}
 
-			Vector3Wide.ReadSlot(ref panels.Normals[block], slot, out facets[j]);
-			Vector3Wide.ReadSlot(ref panels.Centroids[block], slot, out midpoints[j]);
+			Vector3Wide.ReadSlot(ref panels.Normals[block], slot, out normals[j]);
+			Vector3Wide.ReadSlot(ref panels.Centroids[block], slot, out centroids[j]);
 		}
 
-		return new FinPanelSet(chosen.ToArray(), corners, edges, facets, midpoints);
+		return new FinPanelSet(chosen.ToArray(), corners, edgeNormals, normals, centroids);
 	}
 
 	/// <summary>

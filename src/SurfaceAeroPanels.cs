@@ -132,7 +132,7 @@ internal static class SurfaceAeroPanels
         {
             // The flow is fetched at most once and only when some entry needs posing; the null
             // placeholder is never read before haveFlow is set.
-            AeroSurfaceFlow surface = null!;
+            AeroSurfaceFlow flow = null!;
             var haveFlow = false;
             foreach (var entry in map.Entries)
             {
@@ -141,8 +141,8 @@ internal static class SurfaceAeroPanels
                 // every call.
                 if (deg == entry.PosedDeg || entry.Panels.PanelCount == 0) continue;
 
-                if (!haveFlow) { surface = aerodynamics.GetSurfaceFlow(); haveFlow = true; }
-                entry.Panels.Pose(mesh.Surface, surface, entry.Box.Hinge, entry.Box.VehicleTurn(deg));
+                if (!haveFlow) { flow = aerodynamics.GetSurfaceFlow(); haveFlow = true; }
+                entry.Panels.Pose(mesh.Surface, flow, entry.Box.Hinge, entry.Box.VehicleTurn(deg));
                 entry.PosedDeg = deg;
             }
         }
@@ -177,12 +177,12 @@ internal static class SurfaceAeroPanels
                 var subOriginVeh = surface.PositionVehicleAsmb + KSA.Double3Ex.Transform(SurfaceSpec.Scaled(sub.PositionParentAsmbSafe, scale), part2Veh);
                 var colliderVeh = subOriginVeh + KSA.Double3Ex.Transform(collider.PositionPartAsmb, asmb2Veh);
                 var rotation = doubleQuat.Concatenate(collider.Collider2PartAsmb, asmb2Veh);
-                var layerScale = collider.Scale;
+                var colliderScale = collider.Scale;
                 // Box lengths are full widths, so each half extent is half the length times the
                 // collider scale; e.g. LengthX 2 at scale 1.5 gives 1.5.
-                var halfExtents = new Vector3((float)(0.5 * (double)box.LengthX * layerScale),
-                    (float)(0.5 * (double)box.LengthY * layerScale),
-                    (float)(0.5 * (double)box.LengthZ * layerScale));
+                var halfExtents = new Vector3((float)(0.5 * (double)box.LengthX * colliderScale),
+                    (float)(0.5 * (double)box.LengthY * colliderScale),
+                    (float)(0.5 * (double)box.LengthZ * colliderScale));
 
                 boxes.Add(new MovingBox(colliderVeh.ToBepu(), Quaternion.Normalize(rotation.ToBepu()), halfExtents, pivot.ToBepu(), part2Veh, spec));
             }

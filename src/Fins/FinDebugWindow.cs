@@ -201,7 +201,7 @@ public sealed class FinPanelSet
         {
             Vector3Wide.ReadSlot(ref geometry.Centroids[p / lanes], p % lanes, out var centroid);
             Vector3Wide.ReadSlot(ref geometry.Normals[p / lanes], p % lanes, out var normal);
-            var inline = centroid - center;
+            var local = centroid - center;
 
             var inside = true;
             for (var j = 0; j < 3 && inside; j++)
@@ -209,7 +209,7 @@ public sealed class FinPanelSet
                 // Every axis gets a quarter panel width of slack, and the thin axis gets 0.01
                 // more. A 0.4 panel width gives 0.1, or 0.11 on the thin axis.
                 var bound = 0.25f * panelWidth + (j == thin ? 0.01f : 0);
-                inside = MathF.Abs(Vector3.Dot(inline, axes[j])) <= half[j] + bound;
+                inside = MathF.Abs(Vector3.Dot(local, axes[j])) <= half[j] + bound;
             }
 
             // The normal must lie within about 18 degrees of the thin axis. Abs accepts panels
