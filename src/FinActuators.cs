@@ -85,7 +85,7 @@ namespace KSAero
         /// </summary>
         internal static bool IsBlade(Part part)
         {
-            return part.IsSubPart && BladeTemplateIds.Contains(((SerializedId)part.Template).Id);
+            return part.IsSubPart && BladeTemplateIds.Contains(part.Template.Id);
         }
 
         /// <summary>
@@ -101,7 +101,7 @@ namespace KSAero
             var subparts = part.SubParts;
             for (int i = 0; i < subparts.Length; i++)
             {
-                if (BladeTemplateIds.Contains(((SerializedId)subparts[i].Template).Id))
+                if (BladeTemplateIds.Contains(subparts[i].Template.Id))
                     return true;
             }
 
@@ -212,7 +212,7 @@ namespace KSAero
             for (int i = 0; i < subparts.Length; i++)
             {
                 var blade = subparts[i];
-                if (!BladeTemplateIds.Contains(((SerializedId)blade.Template).Id))
+                if (!BladeTemplateIds.Contains(blade.Template.Id))
                     continue;
 
                 // Both values are built from the stored (Safe) pose, so repeated poses do not

@@ -94,9 +94,7 @@ namespace KSAero
                 built = Build(tree, mesh);
                 // Only one map is ever stored per mesh. A map built by a thread that lost the race
                 // is discarded.
-                var rebuilt = Maps.GetValue(mesh, _ => built);
-                if (!ReferenceEquals(rebuilt, built))
-                    built = rebuilt;
+                built = Maps.GetValue(mesh, _ => built);
             }
 
             if (built.Fins.Length == 0)

@@ -180,9 +180,9 @@ internal static class SurfaceAeroPanels
                 var colliderScale = collider.Scale;
                 // Box lengths are full widths, so each half extent is half the length times the
                 // collider scale; e.g. LengthX 2 at scale 1.5 gives 1.5.
-                var halfExtents = new Vector3((float)(0.5 * (double)box.LengthX * colliderScale),
-                    (float)(0.5 * (double)box.LengthY * colliderScale),
-                    (float)(0.5 * (double)box.LengthZ * colliderScale));
+                var halfExtents = new Vector3((float)(0.5 * box.LengthX * colliderScale),
+                    (float)(0.5 * box.LengthY * colliderScale),
+                    (float)(0.5 * box.LengthZ * colliderScale));
 
                 boxes.Add(new MovingBox(colliderVeh.ToBepu(), Quaternion.Normalize(rotation.ToBepu()), halfExtents, pivot.ToBepu(), part2Veh, spec));
             }

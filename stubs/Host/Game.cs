@@ -92,13 +92,9 @@ namespace KSA
         }
     }
 
-    public class SerializedId
+    public sealed class PartTemplate
     {
         public string Id { get; init; }
-    }
-
-    public sealed class PartTemplate : SerializedId
-    {
         public string DisplayName { get; init; }
     }
 
