@@ -166,7 +166,7 @@ public static class SurfaceCatalog
     {
         // MinDeg defaults to the negated MaxDeg: MaxDeg="30" alone gives -30..30, while
         // MaxDeg="30" with MinDeg="-10" gives -10..30.
-        double maxDeg = Num(e, "MaxDeg", 45);
+        double maxDeg = Num(e, "MaxDeg", SurfaceSpecs.FinMaxDeg);
         return new SurfaceSpec(SurfaceKind.Fin, Vec(e, "Axis", double3.UnitX), Vec(e, "Pivot", double3.Zero),
             minDeg: Num(e, "MinDeg", -maxDeg), maxDeg: maxDeg,
             rateDegS: Num(e, "RateDegS", SurfaceSpecs.FinRateDegS));
@@ -224,7 +224,7 @@ public static class SurfaceCatalog
         // OrderBy is stable, so KSAero sorts first and the other enabled mods keep their manifest
         // order, which decides who wins a duplicate id.
         foreach (ModEntry mod in KSA.ModLibrary.Manifest.Mods.Where(m => m.Enabled)
-            .OrderBy(m => m.Id == "KSAero" ? 0 : 1))
+            .OrderBy(m => m.Id == Info.Id ? 0 : 1))
         {
             string directory = KSA.ModLibrary.Find(mod.Id)?.DirectoryPath;
             // A mod that cannot be located, or that ships no file, is skipped without a warning.
