@@ -25,6 +25,6 @@ public class AfcTests
 
         Action<double> pose = afc.Poser(game.Vehicle, fin)(game.Vehicle.Parts.Aerodynamics);
         pose(30);
-        JobTests.AssertPanelsTurned(game.Vehicle.Parts.Aerodynamics.Mesh, 0, 30);
+        LoadedModTests.AssertPanelsTurned(game.Vehicle.Parts.Aerodynamics.Mesh, 0, 30);
     }
 }

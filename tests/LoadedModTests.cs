@@ -9,7 +9,7 @@ using Xunit;
 
 namespace KSAero.Tests;
 
-public class JobTests
+public class LoadedModTests
 {
     private const string Blade = "KSAero_Subpart_FinBlade1m";
 
