@@ -148,14 +148,14 @@ namespace KSAero
                     var rotation = doubleQuat.Concatenate(blade.Asmb2ParentAsmbSafe, fin2Vehicle);
                     // Fin position, plus the blade offset turned into the vehicle frame, plus the
                     // collider offset turned by the blade's vehicle-frame rotation.
-                    var origin = fin.PositionVehicleAsmb + blade.PositionParentAsmbSafe.Transform(fin2Vehicle) + module.PositionPartAsmb.Transform(rotation);
+                    var center = fin.PositionVehicleAsmb + blade.PositionParentAsmbSafe.Transform(fin2Vehicle) + module.PositionPartAsmb.Transform(rotation);
                     var boxRotation = doubleQuat.Concatenate(module.Collider2PartAsmb, rotation);
                     double scale = module.Scale;
                     // For example, LengthX 2 at scale 1.5 gives a half extent of 1.5.
                     var half = new Vector3((float)(0.5 * box.LengthX * scale), (float)(0.5 * box.LengthY * scale), (float)(0.5 * box.LengthZ * scale));
 
                     // Renormalized after narrowing to float.
-                    result.Add(new BladeBox(origin.ToBepu(), Quaternion.Normalize(boxRotation.ToBepu()), half, fin.PositionVehicleAsmb.ToBepu(), fin2Vehicle));
+                    result.Add(new BladeBox(center.ToBepu(), Quaternion.Normalize(boxRotation.ToBepu()), half, fin.PositionVehicleAsmb.ToBepu(), fin2Vehicle));
                 }
             }
 

@@ -173,15 +173,15 @@ internal static class SurfaceActuators
         if (spec == null) return;
 
         // One turn is computed and shared, so every moving subpart rotates by the same amount.
-        var incremental = spec.Turn(deflectionDeg);
+        var turn = spec.Turn(deflectionDeg);
         foreach (var sub in surface.SubParts)
         {
             if (!SurfaceSpecs.ByMovingSubpart.ContainsKey(sub.Template.Id)) continue;
 
             // Both values are rebuilt from the Safe home-pose fields rather than the current ones,
             // so repeated calls do not compound.
-            sub.PositionParentAsmb = spec.TurnPoint(sub.PositionParentAsmbSafe, incremental);
-            sub.Asmb2ParentAsmb = doubleQuat.Concatenate(sub.Asmb2ParentAsmbSafe, incremental);
+            sub.PositionParentAsmb = spec.TurnPoint(sub.PositionParentAsmbSafe, turn);
+            sub.Asmb2ParentAsmb = doubleQuat.Concatenate(sub.Asmb2ParentAsmbSafe, turn);
         }
     }
 }
